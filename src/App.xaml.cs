@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SollaVo
+{
+    public partial class App : Application
+    {
+    }
+}

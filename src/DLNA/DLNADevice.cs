@@ -1,0 +1,25 @@
+using GoogleCast.Models.Media;
+using GoogleCast.Models.Receiver;
+using SollaVo.Chromecast;
+using SollaVo.Player;
+using System;
+using System.Threading.Tasks;
+
+namespace SollaVo.DLNA
+{
+    class DLNADevice : IConnectedDevice
+    {
+        public string FriendlyName { get; }
+        public bool EnableTranscoding { get; }
+        public Task<MediaStatus> LoadMedia(PlaylistItem playlistItem, float startTime) { throw new NotImplementedException(); }
+        public Task<MediaStatus> QueueLoadMedia(RepeatMode repeatMode, Playlist playlist) { throw new NotImplementedException(); }
+        public Task<MediaStatus> Pause() { throw new NotImplementedException(); }
+        public Task<MediaStatus> Play() { throw new NotImplementedException(); }
+        public Task<MediaStatus> Stop() { throw new NotImplementedException(); }
+        public Task<MediaStatus> Seek(double seconds) { throw new NotImplementedException(); }
+        public Task<ReceiverStatus> SetVolume(float volume) { throw new NotImplementedException(); }
+        public void ResetDevice() { throw new NotImplementedException(); }
+        public void Disconnect() { throw new NotImplementedException(); }
+        public event EventHandler OnFinishedPlaying;
+    }
+}

@@ -1,0 +1,9 @@
+namespace SollaVo.Player
+{
+    enum DeviceType
+    {
+        Chromecast,
+        DLNA,
+        AirPlay
+    }
+}

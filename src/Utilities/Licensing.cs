@@ -1,0 +1,9 @@
+using System;
+
+namespace SollaVo.Utilities
+{
+    static class Licensing
+    {
+        public static string GetTrialMessage() { throw new NotImplementedException(); }
+    }
+}

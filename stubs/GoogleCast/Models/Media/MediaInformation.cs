@@ -1,0 +1,13 @@
+// Replacement for the GoogleCast package's media models (no registry here serves the package).
+namespace GoogleCast.Models.Media
+{
+    /// <summary>
+    /// Describes a media item: its address and, once known, its length in seconds.
+    /// </summary>
+    public class MediaInformation
+    {
+        public string ContentId { get; set; }
+
+        public double? Duration { get; set; }
+    }
+}
