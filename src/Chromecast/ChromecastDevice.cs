@@ -3,6 +3,7 @@ using GoogleCast.Models.Receiver;
 using SollaVo.Chromecast;
 using SollaVo.Player;
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace SollaVo.Chromecast
@@ -11,6 +12,9 @@ namespace SollaVo.Chromecast
     {
         public string FriendlyName { get; }
         public bool EnableTranscoding { get; }
+        public string Address { get; }
+        public string Model { get; }
+        public static Task<List<ChromecastDevice>> FindDevicesAsync() { throw new NotImplementedException(); }
         public Task<MediaStatus> LoadMedia(PlaylistItem playlistItem, float startTime) { throw new NotImplementedException(); }
         public Task<MediaStatus> QueueLoadMedia(RepeatMode repeatMode, Playlist playlist) { throw new NotImplementedException(); }
         public Task<MediaStatus> Pause() { throw new NotImplementedException(); }

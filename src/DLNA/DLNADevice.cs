@@ -3,6 +3,7 @@ using GoogleCast.Models.Receiver;
 using SollaVo.Chromecast;
 using SollaVo.Player;
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace SollaVo.DLNA
@@ -11,6 +12,10 @@ namespace SollaVo.DLNA
     {
         public string FriendlyName { get; }
         public bool EnableTranscoding { get; }
+        public string Address { get; }
+        public string Model { get; }
+        public string Manufacturer { get; }
+        public static Task<List<DLNADevice>> FindDevicesAsync() { throw new NotImplementedException(); }
         public Task<MediaStatus> LoadMedia(PlaylistItem playlistItem, float startTime) { throw new NotImplementedException(); }
         public Task<MediaStatus> QueueLoadMedia(RepeatMode repeatMode, Playlist playlist) { throw new NotImplementedException(); }
         public Task<MediaStatus> Pause() { throw new NotImplementedException(); }

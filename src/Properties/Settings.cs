@@ -1,4 +1,5 @@
 using SollaVo.UserSettings;
+using System;
 using System.Configuration;
 
 namespace SollaVo.Properties
@@ -35,6 +36,16 @@ namespace SollaVo.Properties
         {
             get { return (UserData)this[nameof(UserData)]; }
             set { this[nameof(UserData)] = value; }
+        }
+
+        /// <summary>
+        /// The date of the program's first start, null until the App records it.
+        /// </summary>
+        [UserScopedSetting]
+        public DateTime? FirstStartDate
+        {
+            get { return (DateTime?)this[nameof(FirstStartDate)]; }
+            set { this[nameof(FirstStartDate)] = value; }
         }
     }
 }
