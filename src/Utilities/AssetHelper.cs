@@ -54,6 +54,30 @@ namespace SollaVo.Utilities
             _assets[dlnaNetworkPath] = video;
         }
 
+        /// <summary>
+        /// The content type of what the asset web service sends for a path: Matroska while the
+        /// asset is converted, else that of its source file's real format. Web links are taken
+        /// as MP4.
+        /// </summary>
+        public static string GetContentType(string networkPath)
+        {
+            var asset = GetAsset(networkPath);
+            if (asset?.ConvertedFilePath != null)
+                return "video/x-matroska";
+            switch ((Path.GetExtension(asset?.SourceFilePath ?? string.Empty) ?? string.Empty).ToLower())
+            {
+                case ".mkv": return "video/x-matroska";
+                case ".avi": return "video/x-msvideo";
+                case ".mpg": return "video/mpeg";
+                case ".jpg":
+                case ".jpeg": return "image/jpeg";
+                case ".bmp": return "image/bmp";
+                case ".png": return "image/png";
+                case ".gif": return "image/gif";
+                default: return "video/mp4";
+            }
+        }
+
         public static Task<IAsset> GetVideoInfoAsync(string networkPath) { throw new NotImplementedException(); }
         public static bool ConvertIfNecessary(IAsset asset) { throw new NotImplementedException(); }
         public static string GenerateNetworkPath(PlaylistItem playlistItem) { throw new NotImplementedException(); }
