@@ -8,6 +8,15 @@ namespace GoogleCast.Models.Media
     {
         public string ContentId { get; set; }
 
+        public string ContentType { get; set; }
+
+        /// <summary>
+        /// BUFFERED for files with a known end, which is all this sender loads.
+        /// </summary>
+        public string StreamType { get; set; } = "BUFFERED";
+
         public double? Duration { get; set; }
+
+        public MediaMetadata Metadata { get; set; }
     }
 }
