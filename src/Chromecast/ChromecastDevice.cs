@@ -158,7 +158,8 @@ namespace SollaVo.Chromecast
         }
 
         /// <summary>
-        /// Pictures carry photo metadata with their size.
+        /// Pictures carry photo metadata with their size. A web link has no file path, and
+        /// PlaylistItem.IsImage needs one.
         /// </summary>
         private static MediaInformation ToMediaInformation(PlaylistItem playlistItem)
         {
@@ -166,7 +167,7 @@ namespace SollaVo.Chromecast
             {
                 ContentId = playlistItem.NetworkPath,
                 ContentType = AssetHelper.GetContentType(playlistItem.NetworkPath),
-                Metadata = playlistItem.IsImage
+                Metadata = playlistItem.FilePath != null && playlistItem.IsImage
                     ? new MediaMetadata { MetadataType = MediaMetadata.PhotoType, Width = playlistItem.ImageWidth, Height = playlistItem.ImageHeight }
                     : null
             };
