@@ -1,6 +1,8 @@
+using Newtonsoft.Json.Linq;
 using SollaVo.Player;
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -78,9 +80,101 @@ namespace SollaVo.Utilities
             }
         }
 
-        public static Task<IAsset> GetVideoInfoAsync(string networkPath) { throw new NotImplementedException(); }
-        public static bool ConvertIfNecessary(IAsset asset) { throw new NotImplementedException(); }
-        public static string GenerateNetworkPath(PlaylistItem playlistItem) { throw new NotImplementedException(); }
-        public static void SetVideoPlaying(IAsset asset) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The asset of a path, initialized. Init runs once per asset: a call made while it runs
+        /// waits for it, later calls return at once. A path no asset has gets one, as a web link
+        /// to that address, since the address is what the device will load.
+        /// </summary>
+        public static async Task<IAsset> GetVideoInfoAsync(string networkPath)
+        {
+            var asset = GetAsset(networkPath) ?? _assets.GetOrAdd(networkPath, path => new VideoAsset(path, null));
+            await asset.Init();
+            return asset;
+        }
+
+        /// <summary>
+        /// Starts converting the asset when it needs it and its device has EnableTranscoding.
+        /// Returns whether the conversion started.
+        /// </summary>
+        public static bool ConvertIfNecessary(IAsset asset)
+        {
+            if (!asset.NeedsConversion || asset.ConnectedDevice == null || !asset.ConnectedDevice.EnableTranscoding)
+                return false;
+            return ConversionManager.Instance.StartConversion(asset);
+        }
+
+        /// <summary>
+        /// Gives the item a fresh address and moves its asset there. Returns the new address.
+        /// </summary>
+        public static string GenerateNetworkPath(PlaylistItem playlistItem)
+        {
+            var oldPath = playlistItem.NetworkPath;
+            var newPath = playlistItem.GenerateNetworkPath();
+            ReplaceNetworkPath(oldPath, newPath);
+            return newPath;
+        }
+
+        /// <summary>
+        /// Marks this asset as the one playing and every other as not.
+        /// </summary>
+        public static void SetVideoPlaying(IAsset asset)
+        {
+            foreach (var other in _assets.Values)
+            {
+                other.IsPlaying = other == asset;
+            }
+        }
+
+        /// <summary>
+        /// ffprobe's JSON description (format and streams) of a file or web address.
+        /// </summary>
+        internal static async Task<JObject> ProbeAsync(string source)
+        {
+            var output = await RunAsync("ffprobe", "-v quiet -print_format json -show_format -show_streams \"" + source + "\"");
+            return JObject.Parse(output);
+        }
+
+        /// <summary>
+        /// Runs a program from PATH to its end, hidden, and returns what it wrote to its output.
+        /// </summary>
+        internal static Task<string> RunAsync(string fileName, string arguments)
+        {
+            return Task.Run(() =>
+            {
+                var startInfo = new ProcessStartInfo(fileName, arguments)
+                {
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    RedirectStandardOutput = true
+                };
+                using (var process = Process.Start(startInfo))
+                {
+                    var output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    return output;
+                }
+            });
+        }
+
+        /// <summary>
+        /// Watches a file: onDeleted when it is deleted, onRenamed with its new path when it is
+        /// renamed (it is then watched under that name). Keep the watcher as long as it is needed.
+        /// </summary>
+        internal static FileSystemWatcher WatchFile(string filePath, Action onDeleted, Action<string> onRenamed)
+        {
+            var fullPath = Path.GetFullPath(filePath);
+            var watcher = new FileSystemWatcher(Path.GetDirectoryName(fullPath), Path.GetFileName(fullPath))
+            {
+                NotifyFilter = NotifyFilters.FileName
+            };
+            watcher.Deleted += (sender, e) => onDeleted();
+            watcher.Renamed += (sender, e) =>
+            {
+                watcher.Filter = e.Name;
+                onRenamed(e.FullPath);
+            };
+            watcher.EnableRaisingEvents = true;
+            return watcher;
+        }
     }
 }

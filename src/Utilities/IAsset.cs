@@ -14,8 +14,16 @@ namespace SollaVo.Utilities
         event EventHandler OnDeleted;
         event EventHandler OnRenamed;
 
+        /// <summary>
+        /// Reads the asset's details, then raises OnInitialized. Runs once per asset: every call
+        /// returns the same task, so a second caller waits for the first.
+        /// </summary>
         Task Init();
         bool IsInitialized { get; }
+
+        /// <summary>
+        /// The file, null or empty for a web link. It follows the file when it is renamed.
+        /// </summary>
         string SourceFilePath { get; }
 
         IConnectedDevice ConnectedDevice { get; set; }

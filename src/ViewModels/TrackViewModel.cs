@@ -117,8 +117,10 @@ namespace SollaVo.ViewModels
 
         private void OnVideoRenamed(object sender, EventArgs e)
         {
-            FilePath = _asset.SourceFilePath;
-            FileName = Path.GetFileName(_asset.SourceFilePath);
+            // The sender is read, since a video track drops its _asset once initialized.
+            var asset = (IAsset)sender;
+            FilePath = asset.SourceFilePath;
+            FileName = Path.GetFileName(asset.SourceFilePath);
 
             // The old path must be read before regenerating, because it is the key AssetHelper has
             // to move to the new path.
