@@ -82,7 +82,9 @@ namespace SollaVo.Utilities
                 process.Exited += OnProcessExited;
 
                 // Set before ffmpeg starts, so that the file is never readable while IsConverting
-                // is false.
+                // is false. The file is made empty now, so that a device asking for it before
+                // ffmpeg opens it finds it; ffmpeg (-y) writes it over.
+                File.Create(output).Dispose();
                 asset.ConvertedFilePath = output;
                 _isConverting = true;
                 try

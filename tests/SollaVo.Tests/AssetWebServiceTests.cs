@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Xunit;
+using static SollaVo.Tests.AssetTests;
 
 namespace SollaVo.Tests
 {
@@ -45,6 +46,39 @@ namespace SollaVo.Tests
             {
                 AssetWebService.Instance.Stop();
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public async Task ServesAConversionAsFfmpegWritesIt()
+        {
+            // ffmpeg reads its source from a pipe, so the conversion runs until the test feeds it.
+            var source = File.ReadAllBytes(Make("c.ts", Clip + "-c:v mpeg2video -c:a mp2"));
+            var pipe = Run("mkfifo", "", Path.GetTempPath() + Guid.NewGuid());
+            var key = NetworkHelper.GetAssetsApiAddress() + "/" + Guid.NewGuid() + "/c.mkv";
+            var asset = AssetHelper.CreateAsset(key, pipe);
+            asset.ForceConversion = true;
+            asset.ConnectedDevice = new TranscodingDevice();
+            AssetWebService.Instance.Start();
+            try
+            {
+                Assert.True(AssetHelper.ConvertIfNecessary(asset));
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+                var response = http.GetAsync("http://127.0.0.1:" + NetworkHelper.Port + new Uri(key).AbsolutePath);
+                await Task.Delay(500);
+                Assert.False(response.IsCompleted);
+                using (var writer = new FileStream(pipe, FileMode.Open, FileAccess.Write))
+                    writer.Write(source);
+
+                var body = await (await response).Content.ReadAsByteArrayAsync();
+                Assert.False(ConversionManager.Instance.IsConverting);
+                Assert.Equal("video/x-matroska", (await response).Content.Headers.ContentType.MediaType);
+                Assert.Equal(File.ReadAllBytes(asset.ConvertedFilePath), body);
+                Assert.True(body.Length > 1000);
+            }
+            finally
+            {
+                AssetWebService.Instance.Stop();
             }
         }
     }

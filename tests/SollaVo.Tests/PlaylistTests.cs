@@ -3,6 +3,9 @@ using SollaVo.ViewModels;
 using System.Linq;
 using Xunit;
 
+// MediaPlayer, ConversionManager and the asset web service are single shared instances.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SollaVo.Tests
 {
     public class PlaylistTests
