@@ -1,5 +1,8 @@
 using SollaVo.UserSettings;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
 
 namespace SollaVo.ViewModels
 {
@@ -33,6 +36,64 @@ namespace SollaVo.ViewModels
             }
             
             return playlistCollection;
+        }
+
+        /// <summary>
+        /// The reverse of ToPlaylistCollection. A folder tab whose folder still exists scans it
+        /// again and takes its tracks from the scan, so its saved tracks are not added; a missing
+        /// folder leaves a hand-built tab. A track with a SourcePath gets a new address; one with
+        /// only a UrlPath is that web link. Name is set after the folder, which names the tab
+        /// itself. The first tab is selected and the set is clean afterwards.
+        /// </summary>
+        public void FromPlaylistCollection(PlaylistCollection playlistCollection)
+        {
+            foreach (var pl in playlistCollection.Playlists)
+            {
+                var playlist = new PlaylistViewModel(this, pl.Id);
+                Playlists.Add(playlist);
+                if (!string.IsNullOrEmpty(pl.FolderLocation) && Directory.Exists(pl.FolderLocation))
+                {
+                    playlist.FolderLocation = pl.FolderLocation;
+                }
+                else
+                {
+                    foreach (var track in pl.Tracks)
+                    {
+                        playlist.Tracks.Add(new TrackViewModel(playlist, track.SourcePath, track.UrlPath) { CurrentTime = track.LastTime });
+                    }
+                }
+                playlist.TabName = pl.Name;
+            }
+
+            Owner.SelectedPlaylist = Playlists.FirstOrDefault();
+            Owner.IsDirty = false;
+        }
+
+        /// <summary>
+        /// Writes the tabs to Owner.PlaylistFilePath, making its folder when needed.
+        /// </summary>
+        public void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Owner.PlaylistFilePath));
+            using (var stream = File.Create(Owner.PlaylistFilePath))
+            {
+                new XmlSerializer(typeof(PlaylistCollection)).Serialize(stream, ToPlaylistCollection());
+            }
+            Owner.IsDirty = false;
+        }
+
+        /// <summary>
+        /// Restores the tabs kept in Owner.PlaylistFilePath. Nothing happens when there is no
+        /// such file.
+        /// </summary>
+        public void Load()
+        {
+            if (!File.Exists(Owner.PlaylistFilePath))
+                return;
+            using (var stream = File.OpenRead(Owner.PlaylistFilePath))
+            {
+                FromPlaylistCollection((PlaylistCollection)new XmlSerializer(typeof(PlaylistCollection)).Deserialize(stream));
+            }
         }
     }
 }

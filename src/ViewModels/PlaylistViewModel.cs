@@ -1,9 +1,11 @@
+using log4net;
 using Newtonsoft.Json;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
@@ -22,6 +24,7 @@ namespace SollaVo.ViewModels
         private string _folderLocation;
         private string _tabName;
         private string _tooltip;
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public PlaylistViewModel(PlaylistCollectionViewModel owner, string id)
         {
@@ -29,6 +32,8 @@ namespace SollaVo.ViewModels
             Id = id;
             Owner = owner;
             Tracks.CollectionChanged += Tracks_CollectionChanged;
+            // Never detached, unlike the handler above, so the folder scan's tracks get it too.
+            Tracks.CollectionChanged += InitNewTracks;
             MoveItemsToPlaylistCommand = new RelayCommand(MoveItemsToPlaylist);
         }
 
@@ -60,6 +65,23 @@ namespace SollaVo.ViewModels
         private void Tracks_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             Owner.Owner.IsDirty = true;
+        }
+
+        /// <summary>
+        /// Every track that enters this tab (added, restored, moved, found by the scan or the
+        /// watcher) loads its details, unless it already has them. A failure is only logged.
+        /// </summary>
+        private void InitNewTracks(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            if (e.NewItems == null)
+                return;
+            foreach (TrackViewModel track in e.NewItems)
+            {
+                if (!track.IsInitialized)
+                {
+                    track.Init().ContinueWith(t => log.Error("Could not read " + track.FileName, t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+                }
+            }
         }
 
         public ObservableCollection<TrackViewModel> Tracks { get; set; }
