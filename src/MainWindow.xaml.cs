@@ -1,5 +1,9 @@
+using GoogleCast.Models.Media;
 using Microsoft.Win32;
+using SollaVo.Chromecast;
 using SollaVo.Control;
+using SollaVo.DLNA;
+using SollaVo.Player;
 using SollaVo.Utilities;
 using SollaVo.ViewModels;
 using SollaVo.WebService;
@@ -10,17 +14,24 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Threading;
 
 namespace SollaVo
 {
     /// <summary>
-    /// The tabs and their tracks, the menu's dialogs, and adding files, folders and web links.
+    /// The tabs and their tracks, the menu's dialogs, adding files, folders and web links, the
+    /// devices, and playback through MediaPlayer with its status.
     /// </summary>
     internal partial class MainWindow : Window
     {
         private readonly MainViewModel _main;
+        private readonly DispatcherTimer _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        private bool _isSeeking;
 
         public MainWindow(MainViewModel mainViewModel)
         {
@@ -30,6 +41,14 @@ namespace SollaVo
             // Set before DataContext, since the command raises no change notification.
             _main.RenameTabCommand = new RelayCommand(RenameTab);
             DataContext = _main;
+
+            VolumeSlider.Value = MediaPlayer.Instance.GetCurrentVolume();
+            MediaPlayer.Instance.OnPlayedItemChanged += OnPlayedItemChanged;
+            MediaPlayer.Instance.OnChangingNextItem += OnChangingNextItem;
+            MediaPlayer.Instance.OnStopped += OnStopped;
+            _statusTimer.Tick += OnStatusTimerTick;
+            _statusTimer.Start();
+            Loaded += (sender, e) => FindDevices();
         }
 
         #region Tabs and tracks
@@ -114,6 +133,319 @@ namespace SollaVo
         private void OnTrackSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             _main.VideoPreviewViewModel.ImageSource = (((ListView)sender).SelectedItem as TrackViewModel)?.ImageSource;
+        }
+
+        #endregion
+
+        #region Devices
+
+        /// <summary>
+        /// Lists anew the Chromecast and DLNA devices found; both searches run at once. The
+        /// device in use stays chosen until another one is picked.
+        /// </summary>
+        private async void FindDevices()
+        {
+            if (_main.IsSearchingForDevices)
+                return;
+            _main.IsSearchingForDevices = true;
+            try
+            {
+                _main.ConnectedDevices.Clear();
+                var chromecasts = ChromecastDevice.FindDevicesAsync();
+                var dlnaDevices = DLNADevice.FindDevicesAsync();
+                // Each await resumes on the UI thread, where the bound list may change.
+                foreach (var device in await chromecasts)
+                {
+                    _main.ConnectedDevices.Add(new ConnectedDeviceViewModel(device));
+                }
+                foreach (var device in await dlnaDevices)
+                {
+                    _main.ConnectedDevices.Add(new ConnectedDeviceViewModel(device));
+                }
+            }
+            finally
+            {
+                _main.IsSearchingForDevices = false;
+            }
+        }
+
+        private void OnRefreshDevicesClick(object sender, RoutedEventArgs e)
+        {
+            FindDevices();
+        }
+
+        private void OnDeviceSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (((ComboBox)sender).SelectedItem is ConnectedDeviceViewModel device)
+            {
+                _main.ConnectedDevice = device;
+                MediaPlayer.Instance.ConnectedDevice = device.ConnectedDevice;
+            }
+        }
+
+        private void OnDeviceSettingsClick(object sender, RoutedEventArgs e)
+        {
+            var device = _main.ConnectedDevice;
+            if (device == null)
+                return;
+            var deviceViewModel = new DeviceViewModel { Name = device.FriendlyName, Type = device.DeviceType.ToString() };
+            switch (device.ConnectedDevice)
+            {
+                case ChromecastDevice chromecast:
+                    deviceViewModel.IP = chromecast.Address;
+                    deviceViewModel.Model = chromecast.Model;
+                    break;
+                case DLNADevice dlna:
+                    deviceViewModel.IP = dlna.Address;
+                    deviceViewModel.Model = dlna.Model;
+                    deviceViewModel.Manufacturer = dlna.Manufacturer;
+                    break;
+            }
+            new DeviceSettings(this, deviceViewModel).ShowDialog();
+        }
+
+        #endregion
+
+        #region Playback
+
+        private IEnumerable<TrackViewModel> AllTracks => _main.PlaylistCollection.Playlists.SelectMany(p => p.Tracks);
+
+        /// <summary>
+        /// The track whose address is the status's ContentId, null when none is.
+        /// </summary>
+        private TrackViewModel FindTrack(MediaStatus status)
+        {
+            var contentId = status?.Media?.ContentId;
+            return contentId == null ? null : AllTracks.FirstOrDefault(t => t.NetworkPath == contentId || t.DLNANetworkPath == contentId);
+        }
+
+        private static Playlist ToPlayerPlaylist(PlaylistViewModel playlist)
+        {
+            return new Playlist(playlist.Tracks.Select(t => t.ToPlaylistItem()).ToList());
+        }
+
+        private void OnPlayButtonClick(object sender, RoutedEventArgs e)
+        {
+            PlayOrPause((TrackViewModel)((FrameworkElement)sender).DataContext);
+        }
+
+        private void OnTrackDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            PlayOrPause((TrackViewModel)((FrameworkElement)sender).DataContext);
+        }
+
+        /// <summary>
+        /// The loaded track pauses or resumes. Any other track (of the shown tab) makes that tab
+        /// the playing one, hands its items to the player and loads from where it was left.
+        /// </summary>
+        private async void PlayOrPause(TrackViewModel track)
+        {
+            var player = MediaPlayer.Instance;
+            if (player.IsMediaLoaded(track.NetworkPath))
+            {
+                if (player.IsPaused())
+                {
+                    await player.Play();
+                    track.IsPlaying = true;
+                }
+                else
+                {
+                    await player.Pause();
+                    track.IsPaused = true;
+                }
+                _main.IsPlaying = track.IsPlaying;
+                return;
+            }
+
+            var playlist = _main.SelectedPlaylist;
+            var playerPlaylist = ToPlayerPlaylist(playlist);
+            track.IsLoading = true;
+            // Set after IsLoading, which points PlaylistPlaying at the track's first tab.
+            _main.PlaylistPlaying = playlist;
+            player.UpdatePlayList(playerPlaylist);
+            try
+            {
+                await player.LoadMedia(playerPlaylist.PlaylistItems[playlist.Tracks.IndexOf(track)], (float)track.CurrentTime);
+            }
+            finally
+            {
+                track.IsLoading = false;
+            }
+        }
+
+        private async void OnStopClick(object sender, RoutedEventArgs e)
+        {
+            await MediaPlayer.Instance.Stop();
+        }
+
+        /// <summary>
+        /// The upcoming track shows as loading (OnChangingNextItem) until it plays; a failed
+        /// load clears that.
+        /// </summary>
+        private async void OnNextClick(object sender, RoutedEventArgs e)
+        {
+            if (await MediaPlayer.Instance.PlayNextItemInPlaylist() == null)
+            {
+                foreach (var track in AllTracks)
+                {
+                    track.IsLoading = false;
+                }
+            }
+        }
+
+        private async void OnPreviousClick(object sender, RoutedEventArgs e)
+        {
+            await MediaPlayer.Instance.PlayPreviousItemInPlaylist();
+        }
+
+        /// <summary>
+        /// Queues the shown tab's items on the device, repeating.
+        /// </summary>
+        private async void OnPlayAllClick(object sender, RoutedEventArgs e)
+        {
+            var playlist = _main.SelectedPlaylist;
+            if (playlist.Tracks.Count == 0)
+                return;
+            var playerPlaylist = ToPlayerPlaylist(playlist);
+            _main.PlaylistPlaying = playlist;
+            MediaPlayer.Instance.UpdatePlayList(playerPlaylist);
+            await MediaPlayer.Instance.QueueLoadMedia(playerPlaylist);
+        }
+
+        private void OnSeekStarted(object sender, DragStartedEventArgs e)
+        {
+            _isSeeking = true;
+        }
+
+        /// <summary>
+        /// The status timer leaves the slider alone until the seek is done.
+        /// </summary>
+        private async void OnSeekCompleted(object sender, DragCompletedEventArgs e)
+        {
+            await MediaPlayer.Instance.Seek(SeekSlider.Value);
+            _isSeeking = false;
+        }
+
+        private async void OnVolumeChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            await MediaPlayer.Instance.SetVolume((float)e.NewValue);
+        }
+
+        /// <summary>
+        /// Marks this track playing (none for null) and clears every other track's flags.
+        /// </summary>
+        private void ShowPlaying(TrackViewModel playing)
+        {
+            foreach (var track in AllTracks)
+            {
+                track.IsLoading = false;
+                track.IsPaused = false;
+                track.IsPlaying = track == playing;
+            }
+            _main.IsPlaying = playing != null;
+            _main.ImageSource = playing?.ImageSource;
+        }
+
+        /// <summary>
+        /// Also chooses the item after this one, which the player starts when this one ends.
+        /// </summary>
+        private void OnPlayedItemChanged(object sender, MediaEventArgs e)
+        {
+            ShowPlaying(FindTrack(e.MediaStatus));
+            MediaPlayer.Instance.SetNextItemToPlay();
+        }
+
+        private void OnChangingNextItem(object sender, MediaEventArgs e)
+        {
+            var next = FindTrack(e.MediaStatus);
+            if (next != null)
+            {
+                next.IsLoading = true;
+            }
+        }
+
+        private void OnStopped(object sender, MediaEventArgs e)
+        {
+            ShowPlaying(null);
+            _main.ShowRemainingTimeUntilNextTrack = false;
+        }
+
+        #endregion
+
+        #region Status
+
+        private static string FormatTime(double seconds)
+        {
+            return TimeSpan.FromSeconds(seconds).ToString(@"hh\:mm\:ss");
+        }
+
+        /// <summary>
+        /// Once a second while media is loaded: times from the device's live status, data sent
+        /// by the asset web service since the load, conversion, next item and wireless link. The
+        /// playing track's time is kept, so the playlists are saved with it.
+        /// </summary>
+        private async void OnStatusTimerTick(object sender, EventArgs e)
+        {
+            var status = MediaPlayer.Instance.GetCurrentMediaPlaying();
+            if (status == null)
+                return;
+
+            var duration = status.Media?.Duration ?? 0;
+            _main.VideoTime = FormatTime(status.CurrentTime);
+            _main.VideoLength = FormatTime(duration);
+            if (!_isSeeking)
+            {
+                SeekSlider.Maximum = duration;
+                SeekSlider.Value = status.CurrentTime;
+            }
+
+            var track = FindTrack(status);
+            if (track != null)
+            {
+                track.CurrentTime = status.CurrentTime;
+                _main.CurrentVideoPlayingName = track.FileName;
+                _main.IsDirty = true;
+            }
+
+            var asset = AssetHelper.GetAsset(status.Media?.ContentId);
+            if (asset != null)
+            {
+                var seconds = Math.Max(1, (DateTime.Now - asset.StartLoadTime).TotalSeconds);
+                _main.StreamedData = $"{asset.StreamedData / 1048576.0:0.0} MB";
+                _main.UploadSpeed = $"{asset.StreamedData * 8 / 1000000.0 / seconds:0.0} Mbps";
+            }
+
+            _main.IsTranscoding = ConversionManager.Instance.IsConverting;
+            _main.ShowRemainingTimeUntilNextTrack = MediaPlayer.Instance.GetNextItemToPlay() != null && duration > 0;
+            _main.NextVideoPlayingTimeRemaining = FormatTime(Math.Max(0, duration - status.CurrentTime));
+
+            await UpdateWifiAsync();
+        }
+
+        /// <summary>
+        /// Reads "netsh wlan show interfaces" (its English labels): the link speed is the
+        /// transmit rate, the quality the signal. No Signal line means no connected wireless
+        /// interface.
+        /// </summary>
+        private async Task UpdateWifiAsync()
+        {
+            var output = await Task.Run(() =>
+            {
+                var startInfo = new ProcessStartInfo("netsh", "wlan show interfaces") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+                using (var process = Process.Start(startInfo))
+                {
+                    return process.StandardOutput.ReadToEnd();
+                }
+            });
+            var values = output.Split('\n').Where(l => l.Contains(':'))
+                .ToLookup(l => l.Substring(0, l.IndexOf(':')).Trim(), l => l.Substring(l.IndexOf(':') + 1).Trim());
+            var signal = values["Signal"].FirstOrDefault();
+            _main.ShowWIFIQuality = signal != null;
+            if (signal == null)
+                return;
+            _main.WifiQuality = signal;
+            _main.WifiSpeed = values["Transmit rate (Mbps)"].FirstOrDefault() + " Mbps";
+            _main.WifiQualityTooltip = "WIFI " + values["SSID"].FirstOrDefault() + ", signal " + signal;
         }
 
         #endregion

@@ -243,6 +243,10 @@ namespace SollaVo.Player
 
             _isPaused = false;
             _lastCurrentTime = 0;
+            // Cleared before the load, not after it: OnPlayedItemChanged's listeners, raised
+            // during the load, call SetNextItemToPlay, which then picks the next item relative to
+            // the new index.
+            _nextItemToPlay = null;
 
             // update index to be current index
             if (_playlist != null)
@@ -326,10 +330,6 @@ namespace SollaVo.Player
                 _isLoadFailed = true;
                 _loadedMedia = null;
             }
-
-            // Cleared on every outcome, so SetNextItemToPlay then picks the next item relative to
-            // the new index.
-            _nextItemToPlay = null;
 
             return _loadedMedia;
         }
@@ -437,6 +437,8 @@ namespace SollaVo.Player
         internal async Task<ReceiverStatus> SetVolume(float volume)
         {
             if (ConnectedDevice == null) return null;
+            // Kept for GetCurrentVolume.
+            _currentVolume = volume;
             try
             {
                 return await ConnectedDevice.SetVolume(volume);
