@@ -260,7 +260,8 @@ namespace SollaVo
             var playlist = _main.SelectedPlaylist;
             var playerPlaylist = ToPlayerPlaylist(playlist);
             track.IsLoading = true;
-            // Set after IsLoading, which points PlaylistPlaying at the track's first tab.
+            // Set after IsLoading, which points PlaylistPlaying at the tab the track was made in
+            // (a moved track keeps that one).
             _main.PlaylistPlaying = playlist;
             player.UpdatePlayList(playerPlaylist);
             try
