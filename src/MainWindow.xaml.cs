@@ -10,7 +10,6 @@ using SollaVo.WebService;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -430,14 +429,7 @@ namespace SollaVo
         /// </summary>
         private async Task UpdateWifiAsync()
         {
-            var output = await Task.Run(() =>
-            {
-                var startInfo = new ProcessStartInfo("netsh", "wlan show interfaces") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-                using (var process = Process.Start(startInfo))
-                {
-                    return process.StandardOutput.ReadToEnd();
-                }
-            });
+            var output = await AssetHelper.RunAsync("netsh", "wlan show interfaces");
             var values = output.Split('\n').Where(l => l.Contains(':'))
                 .ToLookup(l => l.Substring(0, l.IndexOf(':')).Trim(), l => l.Substring(l.IndexOf(':') + 1).Trim());
             var signal = values["Signal"].FirstOrDefault();
@@ -485,12 +477,12 @@ namespace SollaVo
             new AboutWindow(this).ShowDialog();
         }
 
-        private void OnDiagnoseClick(object sender, RoutedEventArgs e)
+        private async void OnDiagnoseClick(object sender, RoutedEventArgs e)
         {
             WindowsUtilities.GetPCHardware(out var logicalProcessors, out var cores, out var cpuSpeed);
             var text = new StringBuilder();
             text.AppendLine("Assets address: " + NetworkHelper.GetAssetsApiAddress());
-            text.AppendLine("ffmpeg: " + GetFFMpegVersion());
+            text.AppendLine("ffmpeg: " + await GetFFMpegVersionAsync());
             text.AppendLine("Devices found: " + string.Join(", ", _main.ConnectedDevices.Select(d => d.FriendlyName + " (" + d.DeviceType + ")")));
             text.AppendLine($"Processor: {logicalProcessors} logical processors, {cores} cores, {cpuSpeed} MHz");
             new DiagnoseWindow(this, new DiagnoseViewModel { DiagnoseText = text.ToString() }, _main).ShowDialog();
@@ -499,15 +491,11 @@ namespace SollaVo
         /// <summary>
         /// The first line of "ffmpeg -version", or why ffmpeg could not be started.
         /// </summary>
-        private static string GetFFMpegVersion()
+        private static async Task<string> GetFFMpegVersionAsync()
         {
             try
             {
-                var startInfo = new ProcessStartInfo("ffmpeg", "-version") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-                using (var process = Process.Start(startInfo))
-                {
-                    return process.StandardOutput.ReadLine();
-                }
+                return (await AssetHelper.RunAsync("ffmpeg", "-version")).Split('\n')[0].Trim();
             }
             catch (Win32Exception ex)
             {

@@ -155,26 +155,5 @@ namespace SollaVo.Utilities
                 }
             });
         }
-
-        /// <summary>
-        /// Watches a file: onDeleted when it is deleted, onRenamed with its new path when it is
-        /// renamed (it is then watched under that name). Keep the watcher as long as it is needed.
-        /// </summary>
-        internal static FileSystemWatcher WatchFile(string filePath, Action onDeleted, Action<string> onRenamed)
-        {
-            var fullPath = Path.GetFullPath(filePath);
-            var watcher = new FileSystemWatcher(Path.GetDirectoryName(fullPath), Path.GetFileName(fullPath))
-            {
-                NotifyFilter = NotifyFilters.FileName
-            };
-            watcher.Deleted += (sender, e) => onDeleted();
-            watcher.Renamed += (sender, e) =>
-            {
-                watcher.Filter = e.Name;
-                onRenamed(e.FullPath);
-            };
-            watcher.EnableRaisingEvents = true;
-            return watcher;
-        }
     }
 }

@@ -1,12 +1,9 @@
-using log4net;
 using Newtonsoft.Json.Linq;
-using SollaVo.Chromecast;
 using System;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using YoutubeExplode;
@@ -17,78 +14,37 @@ namespace SollaVo.Utilities
     /// <summary>
     /// A video file, a web link, or a YouTube link (whose playable address Init finds).
     /// </summary>
-    class VideoAsset : IAsset
+    class VideoAsset : Asset
     {
-        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
-        private readonly object _initLock = new object();
-        private Task _initTask;
         private string _thumbnailPath;
-        private FileSystemWatcher _watcher;
 
         /// <summary>
         /// A null or empty filePath makes a web link, whose networkPath is its address.
         /// </summary>
-        public VideoAsset(string networkPath, string filePath)
+        public VideoAsset(string networkPath, string filePath) : base(filePath)
         {
-            SourceFilePath = filePath;
             WebUrl = networkPath;
             IsYoutubeVideo = string.IsNullOrEmpty(filePath) && IsYoutubeAddress(networkPath);
         }
 
-        public event EventHandler OnInitialized;
-        public event EventHandler OnDeleted;
-        public event EventHandler OnRenamed;
-
         /// <summary>
-        /// Reads the details (ffprobe, or YouTube for its links) and makes the thumbnail, then
-        /// watches the file. Runs once: every call returns the same task. A failure is logged and
-        /// leaves the details empty; Init still ends initialized.
+        /// ffprobe's details, or YouTube's for its links, then the thumbnail.
         /// </summary>
-        public Task Init()
+        protected override async Task ReadDetails()
         {
-            lock (_initLock)
-            {
-                return _initTask ?? (_initTask = Task.Run(InitInternal));
-            }
-        }
+            if (IsYoutubeVideo)
+                await LoadYoutubeVideo();
+            else
+                await Probe();
 
-        private async Task InitInternal()
-        {
-            try
-            {
-                if (IsYoutubeVideo)
-                    await LoadYoutubeVideo();
-                else
-                    await Probe();
-
-                if (VideoCodec != null)
-                    await MakeThumbnail();
-            }
-            catch (Exception ex)
-            {
-                log.Error("Could not read the details of " + (SourceFilePath ?? WebUrl), ex);
-            }
-
-            if (!string.IsNullOrEmpty(SourceFilePath) && File.Exists(SourceFilePath))
-            {
-                _watcher = AssetHelper.WatchFile(SourceFilePath,
-                    () => OnDeleted?.Invoke(this, EventArgs.Empty),
-                    newPath =>
-                    {
-                        SourceFilePath = newPath;
-                        OnRenamed?.Invoke(this, EventArgs.Empty);
-                    });
-            }
-
-            IsInitialized = true;
-            OnInitialized?.Invoke(this, EventArgs.Empty);
+            if (VideoCodec != null)
+                await MakeThumbnail();
         }
 
         /// <summary>
         /// The file, else the web address.
         /// </summary>
-        private string Source => string.IsNullOrEmpty(SourceFilePath) ? WebUrl : SourceFilePath;
+        protected override string Source => string.IsNullOrEmpty(SourceFilePath) ? WebUrl : SourceFilePath;
 
         private async Task Probe()
         {
@@ -181,16 +137,11 @@ namespace SollaVo.Utilities
             return (bitsPerSecond.Value / 1000) + " kbps";
         }
 
-        public bool IsInitialized { get; private set; }
-        public string SourceFilePath { get; private set; }
-        public IConnectedDevice ConnectedDevice { get; set; }
-        public bool ForceConversion { get; set; }
-
         /// <summary>
         /// True when ForceConversion is set, or when the device converts (EnableTranscoding) and
         /// can't play the video or audio codec.
         /// </summary>
-        public bool NeedsConversion
+        public override bool NeedsConversion
         {
             get
             {
@@ -198,13 +149,6 @@ namespace SollaVo.Utilities
                     || (ConnectedDevice != null && ConnectedDevice.EnableTranscoding && !ConversionManager.DevicePlays(VideoCodec, AudioCodec));
             }
         }
-
-        public string ConvertedFilePath { get; set; }
-        public long StreamedData { get; set; }
-        public DateTime StartLoadTime { get; set; }
-        public bool IsPlaying { get; set; }
-        public float StartTime { get; set; }
-        public bool IsSeeking { get; set; }
 
         /// <summary>
         /// ffprobe's codec names, e.g. "h264" and "aac"; null when there is no such stream.
