@@ -112,7 +112,7 @@ namespace SollaVo.Player
             if (_checkPlaylistTask == null)
             {
                 _isCheckingPlaylist = true;
-                _checkPlaylistTask = Task.Factory.StartNew(CheckPlaylist);
+                _checkPlaylistTask = Task.Run(CheckPlaylist);
             }
             else if ((_checkPlaylistTask.IsCompleted || _checkPlaylistTask.IsCanceled) || _checkPlaylistTask.IsFaulted)
             {
@@ -122,7 +122,7 @@ namespace SollaVo.Player
                 // The task has already ended, so this does not block. If it faulted, this call
                 // rethrows its exception.
                 _checkPlaylistTask.Wait();
-                _checkPlaylistTask = Task.Factory.StartNew(CheckPlaylist);
+                _checkPlaylistTask = Task.Run(CheckPlaylist);
             }
         }
 
@@ -373,6 +373,8 @@ namespace SollaVo.Player
 
             _isPaused = false;
             _lastCurrentTime = 0;
+            // Cleared as in LoadMediaInternal, so the next item follows the queue's first.
+            _nextItemToPlay = null;
 
             var playlistItem = playlist.PlaylistItems.First();
 
@@ -392,6 +394,8 @@ namespace SollaVo.Player
             }
             try
             {
+                asset.StreamedData = 0;
+                asset.StartLoadTime = DateTime.Now;
                 asset.IsPlaying = true;
                 var loadAsyncTask = ConnectedDevice.QueueLoadMedia(RepeatMode.RepeatAll, playlist);
 
@@ -619,7 +623,8 @@ namespace SollaVo.Player
                 if (!_isPaused)
                 {
                     var playlistItem = GetCurrentItem();
-                    if (playlistItem == null)
+                    // A picture's time never moves, so it is never taken as stuck.
+                    if (playlistItem == null || (playlistItem.FilePath != null && playlistItem.IsImage))
                         continue;
 
                     // check if stuck - every 2 seconds and recheck in 1 second
