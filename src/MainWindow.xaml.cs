@@ -364,10 +364,15 @@ namespace SollaVo
             }
         }
 
+        /// <summary>
+        /// The status timer shows nothing once media is stopped, so its status lines are cleared.
+        /// </summary>
         private void OnStopped(object sender, MediaEventArgs e)
         {
             ShowPlaying(null);
             _main.ShowRemainingTimeUntilNextTrack = false;
+            _main.IsTranscoding = false;
+            _main.IsSendingData = false;
         }
 
         #endregion
@@ -382,7 +387,9 @@ namespace SollaVo
         /// <summary>
         /// Once a second while media is loaded: times from the device's live status, data sent
         /// by the asset web service since the load, conversion, next item and wireless link. The
-        /// playing track's time is kept, so the playlists are saved with it.
+        /// playing track's time is kept as the device reports it, so the playlists are saved with
+        /// it. A conversion's output starts at the asset's StartTime and has no length, so the
+        /// times shown then count from the source's start and the length is the source's.
         /// </summary>
         private async void OnStatusTimerTick(object sender, EventArgs e)
         {
@@ -390,13 +397,20 @@ namespace SollaVo
             if (status == null)
                 return;
 
+            var asset = AssetHelper.GetAsset(status.Media?.ContentId);
+            var time = status.CurrentTime;
             var duration = status.Media?.Duration ?? 0;
-            _main.VideoTime = FormatTime(status.CurrentTime);
+            if (asset?.ConvertedFilePath != null)
+            {
+                time += asset.StartTime;
+                duration = ((VideoAsset)asset).Duration;
+            }
+            _main.VideoTime = FormatTime(time);
             _main.VideoLength = FormatTime(duration);
             if (!_isSeeking)
             {
                 SeekSlider.Maximum = duration;
-                SeekSlider.Value = status.CurrentTime;
+                SeekSlider.Value = time;
             }
 
             var track = FindTrack(status);
@@ -407,7 +421,7 @@ namespace SollaVo
                 _main.IsDirty = true;
             }
 
-            var asset = AssetHelper.GetAsset(status.Media?.ContentId);
+            _main.IsSendingData = asset != null;
             if (asset != null)
             {
                 var seconds = Math.Max(1, (DateTime.Now - asset.StartLoadTime).TotalSeconds);
@@ -417,7 +431,7 @@ namespace SollaVo
 
             _main.IsTranscoding = ConversionManager.Instance.IsConverting;
             _main.ShowRemainingTimeUntilNextTrack = MediaPlayer.Instance.GetNextItemToPlay() != null && duration > 0;
-            _main.NextVideoPlayingTimeRemaining = FormatTime(Math.Max(0, duration - status.CurrentTime));
+            _main.NextVideoPlayingTimeRemaining = FormatTime(Math.Max(0, duration - time));
 
             await UpdateWifiAsync();
         }
