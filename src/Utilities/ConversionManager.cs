@@ -188,20 +188,20 @@ namespace SollaVo.Utilities
 
         /// <summary>
         /// ffmpeg's command line: from StartTime, video by libx264 at the preset and CRF of the
-        /// user's settings (copied instead with TestNewAlgo when the device plays its codec),
-        /// audio AAC, Matroska out.
+        /// user's settings in 8-bit 4:2:0, which every Chromecast decodes (copied instead with
+        /// TestNewAlgo when the device plays its codec), audio AAC, no subtitles (Matroska would
+        /// take a bitmap subtitle stream that ffmpeg can't convert), Matroska out.
         /// </summary>
         private string GetArguments(IAsset asset, string output)
         {
             var video = asset as VideoAsset;
-            var source = string.IsNullOrEmpty(asset.SourceFilePath) ? video?.WebUrl : asset.SourceFilePath;
             var userData = Settings.Default.UserData;
             var videoCodec = TestNewAlgo && DevicePlays(video?.VideoCodec, null)
                 ? "copy"
-                : string.Format("libx264 -preset {0} -crf {1}", userData.TranscodingSpeed, GetCrf(userData.TranscodingQuality));
+                : string.Format("libx264 -preset {0} -crf {1} -pix_fmt yuv420p", userData.TranscodingSpeed, GetCrf(userData.TranscodingQuality));
 
-            return string.Format(CultureInfo.InvariantCulture, "-nostdin -v error -y -ss {0} -i \"{1}\" -c:v {2} -c:a aac -f matroska \"{3}\"",
-                asset.StartTime, source, videoCodec, output);
+            return string.Format(CultureInfo.InvariantCulture, "-nostdin -v error -y -ss {0} -i \"{1}\" -c:v {2} -c:a aac -sn -f matroska \"{3}\"",
+                asset.StartTime, asset.SourceFilePath, videoCodec, output);
         }
 
         /// <summary>

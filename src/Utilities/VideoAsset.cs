@@ -16,6 +16,7 @@ namespace SollaVo.Utilities
     /// </summary>
     class VideoAsset : Asset
     {
+        private static readonly string[] _playableContainers = { ".mp4", ".m4v", ".mkv", ".webm" };
         private string _thumbnailPath;
 
         /// <summary>
@@ -138,15 +139,20 @@ namespace SollaVo.Utilities
         }
 
         /// <summary>
-        /// True when ForceConversion is set, or when the device converts (EnableTranscoding) and
-        /// can't play the video or audio codec.
+        /// Never for a web link, which the device loads from its own address. For a file: true
+        /// when ForceConversion is set, or when the device converts (EnableTranscoding) and can't
+        /// play the video or audio codec, or the container (an extension other than MP4's,
+        /// Matroska's or WebM's).
         /// </summary>
         public override bool NeedsConversion
         {
             get
             {
+                if (string.IsNullOrEmpty(SourceFilePath))
+                    return false;
                 return ForceConversion
-                    || (ConnectedDevice != null && ConnectedDevice.EnableTranscoding && !ConversionManager.DevicePlays(VideoCodec, AudioCodec));
+                    || (ConnectedDevice != null && ConnectedDevice.EnableTranscoding
+                        && (!ConversionManager.DevicePlays(VideoCodec, AudioCodec) || !_playableContainers.Contains(Path.GetExtension(SourceFilePath).ToLower())));
             }
         }
 

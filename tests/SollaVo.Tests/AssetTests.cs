@@ -55,6 +55,17 @@ namespace SollaVo.Tests
         }
 
         [Fact]
+        public async Task OtherContainersAreConvertedAndWebLinksNever()
+        {
+            var avi = await Probe(Make("h.avi", Clip + "-c:v libx264 -c:a libmp3lame"));
+            var mkv = await Probe(Make("h.mkv", Clip + "-c:v libx264 -c:a libmp3lame"));
+            var link = AssetHelper.CreateAsset(Key() + "/v.avi", null);
+            avi.ConnectedDevice = mkv.ConnectedDevice = link.ConnectedDevice = new TranscodingDevice();
+            link.ForceConversion = true;
+            Assert.Equal((true, false, false), (avi.NeedsConversion, mkv.NeedsConversion, link.NeedsConversion));
+        }
+
+        [Fact]
         public async Task PictureGetsItsSize()
         {
             var image = (ImageAsset)await Probe(Make("p.png", "-f lavfi -i testsrc=s=320x240 -frames:v 1"));

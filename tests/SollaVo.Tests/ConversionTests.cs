@@ -62,7 +62,7 @@ namespace SollaVo.Tests
                     Assert.True(AssetHelper.ConvertIfNecessary(asset));
                     Assert.True(Manager.IsConverting);
                     var p = Process.GetProcessesByName("ffmpeg").Single(c => CommandLine(c).Contains(asset.ConvertedFilePath));
-                    Assert.Contains("-preset\0veryfast\0-crf\017\0", CommandLine(p));
+                    Assert.Contains("-preset\0veryfast\0-crf\017\0-pix_fmt\0yuv420p\0-c:a\0aac\0-sn\0", CommandLine(p));
                     end();
                     Assert.True(p.WaitForExit(5000));
                     Assert.False(Manager.IsConverting);
