@@ -165,17 +165,20 @@ namespace SollaVo.DLNA
         #region IConnectedDevice
 
         /// <summary>
-        /// Sets the item's address on the renderer with DIDL-Lite metadata and plays it, then
-        /// seeks to startTime when it is above 0. A renderer that refuses that early seek plays
-        /// from the start. The returned status is updated by the polling until the next load.
+        /// Sets the item's address on the renderer, escaped (a file name may hold spaces or
+        /// letters a URI can't), with DIDL-Lite metadata and plays it, then seeks to startTime
+        /// when it is above 0. A renderer that refuses that early seek plays from the start. The
+        /// returned status, whose ContentId is the address as it is, is updated by the polling
+        /// until the next load.
         /// </summary>
         public async Task<MediaStatus> LoadMedia(PlaylistItem playlistItem, float startTime)
         {
             StopPolling();
             var address = playlistItem.NetworkPath;
+            var uri = new Uri(address).AbsoluteUri;
             var title = playlistItem.FilePath != null ? Path.GetFileNameWithoutExtension(playlistItem.FilePath) : address;
             await SendAsync(AVTransportUrl, _avTransportType, "SetAVTransportURI",
-                ("CurrentURI", address), ("CurrentURIMetaData", GetMetadata(title, address, AssetHelper.GetContentType(address))));
+                ("CurrentURI", uri), ("CurrentURIMetaData", GetMetadata(title, uri, AssetHelper.GetContentType(address))));
             await SendAsync(AVTransportUrl, _avTransportType, "Play", ("Speed", "1"));
             if (startTime > 0)
             {

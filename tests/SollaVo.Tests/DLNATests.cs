@@ -22,14 +22,16 @@ namespace SollaVo.Tests
         {
             using var renderer = new FakeRenderer();
             var device = await DLNADevice.LoadAsync(new Uri(renderer.Url + "desc.xml"));
-            var item = new TrackViewModel(null, "/tmp/x/clip & co.mp4").ToPlaylistItem();
+            var item = new TrackViewModel(null, "/tmp/x/clip & cö.mp4").ToPlaylistItem();
 
+            // The renderer gets the address escaped; the status keeps it as the track has it.
             var status = await device.LoadMedia(item, 0);
             var set = renderer.Last("SetAVTransportURI");
-            Assert.Equal(item.NetworkPath, (string)set.Element("CurrentURI"));
+            var escaped = item.NetworkPath.Replace(" ", "%20").Replace("ö", "%C3%B6");
+            Assert.Equal(escaped, (string)set.Element("CurrentURI"));
             var res = XElement.Parse((string)set.Element("CurrentURIMetaData")).Descendants();
-            Assert.Contains(res, e => e.Name.LocalName == "title" && e.Value == "clip & co");
-            Assert.Contains(res, e => (string)e.Attribute("protocolInfo") == "http-get:*:video/mp4:*" && e.Value == item.NetworkPath);
+            Assert.Contains(res, e => e.Name.LocalName == "title" && e.Value == "clip & cö");
+            Assert.Contains(res, e => (string)e.Attribute("protocolInfo") == "http-get:*:video/mp4:*" && e.Value == escaped);
             Assert.Equal("/av", renderer.Actions[1].Path);
             Assert.Equal("Play", renderer.Actions[1].Action.Name.LocalName);
             Assert.Equal(item.NetworkPath, status.Media.ContentId);
