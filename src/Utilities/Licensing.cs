@@ -12,7 +12,7 @@ namespace SollaVo.Utilities
         /// the App records in Settings.FirstStartDate. The trial ends on the 30th day after that
         /// start. A missing date counts as an ended trial: only the App's first-start record opens
         /// the trial, so nothing here starts or restarts it. A first start later than today (the
-        /// clock set back) never gives more than the 30 days.
+        /// clock set back) counts as an ended trial too.
         /// </summary>
         public static string GetTrialMessage()
         {
@@ -21,7 +21,8 @@ namespace SollaVo.Utilities
             if (firstStart.HasValue)
             {
                 int daysUsed = (DateTime.Now.Date - firstStart.Value.Date).Days;
-                daysLeft = Math.Min(TrialDays, TrialDays - daysUsed);
+                if (daysUsed >= 0)
+                    daysLeft = TrialDays - daysUsed;
             }
 
             if (daysLeft <= 0)

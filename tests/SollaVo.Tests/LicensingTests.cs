@@ -35,6 +35,8 @@ namespace SollaVo.Tests
                 Assert.Contains("ended", new LicensingViewModel().TrialMessage);
                 settings.FirstStartDate = null;
                 Assert.Contains("ended", new LicensingViewModel().TrialMessage);
+                settings.FirstStartDate = DateTime.Now.AddDays(1);
+                Assert.Contains("ended", new LicensingViewModel().TrialMessage);
             }
             finally
             {
