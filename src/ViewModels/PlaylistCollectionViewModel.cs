@@ -1,4 +1,5 @@
 using SollaVo.UserSettings;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
@@ -40,10 +41,11 @@ namespace SollaVo.ViewModels
 
         /// <summary>
         /// The reverse of ToPlaylistCollection. A folder tab whose folder still exists scans it
-        /// again and takes its tracks from the scan, so its saved tracks are not added; a missing
-        /// folder leaves a hand-built tab. A track with a SourcePath gets a new address; one with
-        /// only a UrlPath is that web link. Name is set after the folder, which names the tab
-        /// itself. The first tab is selected and the set is clean afterwards.
+        /// again and takes its tracks from the scan, so its saved tracks are not added, but each
+        /// track the scan lists gets the LastTime saved for its file; a missing folder leaves a
+        /// hand-built tab. A track with a SourcePath gets a new address; one with only a UrlPath
+        /// is that web link. Name is set after the folder, which names the tab itself. The first
+        /// tab is selected and the set is clean afterwards.
         /// </summary>
         public void FromPlaylistCollection(PlaylistCollection playlistCollection)
         {
@@ -53,6 +55,22 @@ namespace SollaVo.ViewModels
                 Playlists.Add(playlist);
                 if (!string.IsNullOrEmpty(pl.FolderLocation) && Directory.Exists(pl.FolderLocation))
                 {
+                    // The scan adds its tracks later, on the UI thread. A time is handed out once,
+                    // so a track that enters the tab again later keeps its own.
+                    var lastTimes = new Dictionary<string, double>();
+                    foreach (var track in pl.Tracks.Where(t => t.SourcePath != null))
+                        lastTimes[track.SourcePath] = track.LastTime;
+                    playlist.Tracks.CollectionChanged += (sender, e) =>
+                    {
+                        foreach (TrackViewModel track in e.NewItems ?? new TrackViewModel[0])
+                        {
+                            if (track.FilePath != null && lastTimes.TryGetValue(track.FilePath, out var lastTime))
+                            {
+                                track.CurrentTime = lastTime;
+                                lastTimes.Remove(track.FilePath);
+                            }
+                        }
+                    };
                     playlist.FolderLocation = pl.FolderLocation;
                 }
                 else
