@@ -637,6 +637,9 @@ namespace SollaVo.Player
                     {
                         log.Debug("Media Player is stuck");
                         await Task.Delay(1000);
+                        // A Stop or another item in that second ends the replay.
+                        if (!IsStuck() || GetCurrentItem() != playlistItem)
+                            continue;
 
                         IAsset asset = AssetHelper.GetAsset(playlistItem.NetworkPath);
                         // Converted items are stopped instead of replayed, then the loop waits 3
