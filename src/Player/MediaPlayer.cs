@@ -79,7 +79,7 @@ namespace SollaVo.Player
         private IAsset GetCurrentAsset()
         {
             var playlistItem = GetCurrentItem();
-            return AssetHelper.GetAsset(playlistItem.NetworkPath);
+            return AssetHelper.GetAsset(playlistItem?.NetworkPath);
         }
 
         public void UpdatePlayList(Playlist playlist)
@@ -96,8 +96,12 @@ namespace SollaVo.Player
             if (currentPlaylistItem != null)
                 _currentIndex = _playlist.GetIndex(currentPlaylistItem.NetworkPath);
 
+            // A stored next item is chosen again, relative to the position in the new list.
             if (_nextItemToPlay != null)
+            {
+                _nextItemToPlay = null;
                 SetNextItemToPlay();
+            }
             CheckPlaylistTask();
         }
 
@@ -118,7 +122,7 @@ namespace SollaVo.Player
             {
                 if (_isShuttingDown)
                     return;
-                _isCheckingPlaylist = false;
+                _isCheckingPlaylist = true;
                 // The task has already ended, so this does not block. If it faulted, this call
                 // rethrows its exception.
                 _checkPlaylistTask.Wait();
@@ -178,30 +182,34 @@ namespace SollaVo.Player
             if (_isQueuingNextTrack || _playlist == null)
                 return null;
             _isQueuingNextTrack = true;
-
-            _currentIndex++;
-            if (_currentIndex == _playlist.PlaylistItems.Count)
-                _currentIndex = 0;
-
-            var currentItem = _playlist.PlaylistItems[_currentIndex];
-            
-            // Listeners get the upcoming item's network path as ContentId before the load starts.
-            // They are raised on the UI thread.
-            await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            // The flag is cleared however the advance ends, so a failed one blocks no later call.
+            try
             {
-                OnChangingNextItem?.Invoke(this, new MediaEventArgs(new MediaStatus
-                {
-                    Media = new GoogleCast.Models.Media.MediaInformation
-                    {
-                        ContentId = currentItem.NetworkPath
-                    }
-                }));
-            }));
+                _currentIndex++;
+                if (_currentIndex == _playlist.PlaylistItems.Count)
+                    _currentIndex = 0;
 
-            var loadedMedia = await LoadMedia(_playlist.PlaylistItems[_currentIndex]);
-            _isQueuingNextTrack = false;
-            
-            return loadedMedia;
+                var currentItem = _playlist.PlaylistItems[_currentIndex];
+
+                // Listeners get the upcoming item's network path as ContentId before the load starts.
+                // They are raised on the UI thread.
+                await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    OnChangingNextItem?.Invoke(this, new MediaEventArgs(new MediaStatus
+                    {
+                        Media = new GoogleCast.Models.Media.MediaInformation
+                        {
+                            ContentId = currentItem.NetworkPath
+                        }
+                    }));
+                }));
+
+                return await LoadMedia(_playlist.PlaylistItems[_currentIndex]);
+            }
+            finally
+            {
+                _isQueuingNextTrack = false;
+            }
         }
 
         public bool IsShuttingDown
@@ -433,6 +441,8 @@ namespace SollaVo.Player
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                // A failed pause leaves the media playing, and the stall check watching it.
+                _isPaused = false;
                 return null;
             }
 
@@ -485,14 +495,14 @@ namespace SollaVo.Player
                 asset.ConnectedDevice = ConnectedDevice;
 
                 // A transcoded stream is not seeked on the device. Conversion restarts from
-                // asset.StartTime and the new stream is loaded at 0. The sleep blocks the calling
-                // thread for 3 seconds.
+                // asset.StartTime and the new stream is loaded at 0, 3 seconds after the stop;
+                // the calling thread is not blocked meanwhile.
                 if (ConnectedDevice.EnableTranscoding && asset.NeedsConversion)
                 {
                     //The only way to seek is to regenerate a new transcode beginning really close to the position seeded
                     //I lose a little granularity of the seeking this way (for a move accurate seek)
                     await Stop();
-                    Thread.Sleep(3000);
+                    await Task.Delay(3000);
                     asset.StartTime = (float)seconds;
                     return await LoadMedia(playlistItem, startTime: 0, autoPlay: true);
                 }
@@ -591,12 +601,12 @@ namespace SollaVo.Player
 
         /// <summary>
         /// Ignored for initialized assets that need conversion. Otherwise it plays the stored next
-        /// item, subject to the 20-second window. Throws if there is no current item.
+        /// item, subject to the 20-second window, also when the current item has left the playlist.
         /// </summary>
         private async void OnConnectedDeviceFinishedPlaying(object sender, EventArgs e)
         {
             var currentAsset = GetCurrentAsset();
-            if (currentAsset.IsInitialized && currentAsset.NeedsConversion)
+            if (currentAsset != null && currentAsset.IsInitialized && currentAsset.NeedsConversion)
                 return;
 
             log.Info("On Finished Playing Event.. PlayNextItemInPlaylist()");
@@ -629,6 +639,9 @@ namespace SollaVo.Player
 
                     // check if stuck - every 2 seconds and recheck in 1 second
                     bool isStuck = IsStuck();
+                    // The position is kept, so the next check compares with it and a replay
+                    // starts there.
+                    _lastCurrentTime = _loadedMedia?.CurrentTime ?? _lastCurrentTime;
                     // A change in the stuck state only records it. A replay happens only when two
                     // polls in a row both find it stuck.
                     if (isStuck != _isStuck)
