@@ -84,7 +84,7 @@ namespace SollaVo.ViewModels
 
             _asset = AssetHelper.GetAsset(NetworkPath);
 
-            if(VideoAsset == null)
+            if(_asset == null)
             {
                 _asset = AssetHelper.CreateAsset(NetworkPath, FilePath);                
                 _asset.OnInitialized += OnAssetInitialized;
@@ -97,7 +97,7 @@ namespace SollaVo.ViewModels
                 // details are copied now. Otherwise the copy waits for the event.
                 if (_asset.IsInitialized)
                 {
-                    InitTrackInternal(VideoAsset);
+                    InitTrackInternal(_asset);
                 }
                 else
                 {
@@ -117,7 +117,7 @@ namespace SollaVo.ViewModels
 
         private void OnVideoRenamed(object sender, EventArgs e)
         {
-            // The sender is read, since a video track drops its _asset once initialized.
+            // The sender is the asset whose file was renamed.
             var asset = (IAsset)sender;
             FilePath = asset.SourceFilePath;
             FileName = Path.GetFileName(asset.SourceFilePath);
@@ -178,7 +178,6 @@ namespace SollaVo.ViewModels
                 Resolution = string.Format("{0}x{1}", video.FrameWidth, video.FrameHeight);
                 IsPlaying = false;
                 ForceConversion = false;
-                _asset = null;
                 Bitmap bitmap = video.ThumbnailImage;
 
                 if (bitmap != null)
@@ -654,13 +653,13 @@ namespace SollaVo.ViewModels
                         Directory.Delete(_folderSymbolicPath);
                     }
 
-                    var video = VideoAsset;
+                    var asset = _asset;
 
-                    if(video != null)
+                    if(asset != null)
                     {
-                        video.OnInitialized -= OnAssetInitialized;
-                        video.OnDeleted -= OnVideoDeleted;
-                        video.OnRenamed -= OnVideoRenamed;
+                        asset.OnInitialized -= OnAssetInitialized;
+                        asset.OnDeleted -= OnVideoDeleted;
+                        asset.OnRenamed -= OnVideoRenamed;
                     }
                 }
                 catch (Exception ex)
