@@ -132,9 +132,9 @@ namespace SollaVo.ViewModels
         }
 
         /// <summary>
-        /// Replaces any earlier watcher and detaches its handlers, so the old folder no longer adds
-        /// tracks. Both Created and Changed are handled, so a file that is still being written is
-        /// picked up as well.
+        /// Replaces any earlier watcher, detaching its handlers and disposing it, so the old folder
+        /// no longer adds tracks. Both Created and Changed are handled, so a file that is still
+        /// being written is picked up as well.
         /// </summary>
         void SetupFileWatcher()
         {
@@ -142,6 +142,7 @@ namespace SollaVo.ViewModels
             {
                 _fileWatcher.Created -= OnFileCreated;
                 _fileWatcher.Changed -= OnFileCreated;
+                _fileWatcher.Dispose();
             }
 
             _fileWatcher = new FileSystemWatcher();
@@ -163,7 +164,11 @@ namespace SollaVo.ViewModels
                 return;
 
             string newFile = e.FullPath;
-            if (!newFile.StartsWith(_folderLocation) || _uniquePaths.Contains(newFile)) 
+            bool isListed;
+            // The set is written on the UI thread, under the same lock.
+            lock (_uniquePaths)
+                isListed = _uniquePaths.Contains(newFile);
+            if (!newFile.StartsWith(_folderLocation) || isListed) 
                 return;
 
             string extension = Path.GetExtension(newFile).ToLower();
@@ -178,7 +183,8 @@ namespace SollaVo.ViewModels
                 if (!_uniquePaths.Contains(newFile))
                 {
                     Tracks.Add(new TrackViewModel(this, newFile));
-                    _uniquePaths.Add(newFile);
+                    lock (_uniquePaths)
+                        _uniquePaths.Add(newFile);
                 }
             }));
 
@@ -209,7 +215,7 @@ namespace SollaVo.ViewModels
                         }
                     }
                 }
-                catch (UnauthorizedAccessException ex)
+                catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
                 {
                     MessageBox.Show(ex.Message);
                 }
@@ -222,9 +228,13 @@ namespace SollaVo.ViewModels
                 Tracks.CollectionChanged -= Tracks_CollectionChanged;
                 foreach (var item in t.Result)
                 {
+                    // A file the watcher added during the scan is listed already.
+                    if (_uniquePaths.Contains(item.FilePath))
+                        continue;
                     Tracks.Add(item);
                     // Recorded so later watcher events for this file are ignored.
-                    _uniquePaths.Add(item.FilePath);
+                    lock (_uniquePaths)
+                        _uniquePaths.Add(item.FilePath);
                 }
                 Tracks.CollectionChanged += Tracks_CollectionChanged;
                 IsSearchingForFolderFiles = false;
@@ -280,8 +290,8 @@ namespace SollaVo.ViewModels
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        /// Detaches the handlers, so this playlist stops marking the owner dirty and stops
-        /// receiving folder events.
+        /// Detaches the handlers and disposes the folder watcher, so this playlist stops marking
+        /// the owner dirty and stops receiving folder events.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -294,6 +304,7 @@ namespace SollaVo.ViewModels
                     {
                         _fileWatcher.Created -= OnFileCreated;
                         _fileWatcher.Changed -= OnFileCreated;
+                        _fileWatcher.Dispose();
                     }
                 }
 
