@@ -136,13 +136,13 @@ namespace SollaVo.Player
         /// </summary>
         public async Task<MediaStatus> PlaySavedNextItem()
         {
-            var ellapsedMilliseconds = _playNextItemWatch.ElapsedMilliseconds;
-            if (ellapsedMilliseconds > 20 * 1000)
+            var elapsedMilliseconds = _playNextItemWatch.ElapsedMilliseconds;
+            if (elapsedMilliseconds > 20 * 1000)
             {
                 _playNextItemWatch.Stop();
             }
             
-            if (_nextItemToPlay == null || (_playNextItemWatch.IsRunning && ellapsedMilliseconds < 20 * 1000))
+            if (_nextItemToPlay == null || (_playNextItemWatch.IsRunning && elapsedMilliseconds < 20 * 1000))
                 return null;
             
             // The window restarts before the load, so a repeated finished event during the load is
@@ -197,7 +197,7 @@ namespace SollaVo.Player
                 {
                     OnChangingNextItem?.Invoke(this, new MediaEventArgs(new MediaStatus
                     {
-                        Media = new GoogleCast.Models.Media.MediaInformation
+                        Media = new MediaInformation
                         {
                             ContentId = currentItem.NetworkPath
                         }
@@ -285,21 +285,19 @@ namespace SollaVo.Player
                 ConversionManager.Instance.StopConversion();
             }
 
-            if (asset is VideoAsset) // file is a video
+            if (asset is VideoAsset videoAsset) // file is a video
             {
-                VideoAsset videoUtilityAsset = (VideoAsset)asset;
-
                 // The asset map and the item both switch to the playable WebUrl, so later lookups
                 // by path find this asset.
-                if (videoUtilityAsset.IsYoutubeVideo && videoUtilityAsset.CanLoadYoutubeVideo)//if url is a youtube url replace that link with a valid url to load
+                if (videoAsset.IsYoutubeVideo && videoAsset.CanLoadYoutubeVideo)//if url is a youtube url replace that link with a valid url to load
                 {
-                    if (playlistItem.NetworkPath != videoUtilityAsset.WebUrl)
+                    if (playlistItem.NetworkPath != videoAsset.WebUrl)
                     {
-                        AssetHelper.ReplaceNetworkPath(playlistItem.NetworkPath, videoUtilityAsset.WebUrl);
-                        playlistItem.NetworkPath = videoUtilityAsset.WebUrl;
+                        AssetHelper.ReplaceNetworkPath(playlistItem.NetworkPath, videoAsset.WebUrl);
+                        playlistItem.NetworkPath = videoAsset.WebUrl;
                     }
                 }
-                else if (videoUtilityAsset.IsYoutubeVideo && !videoUtilityAsset.CanLoadYoutubeVideo)
+                else if (videoAsset.IsYoutubeVideo && !videoAsset.CanLoadYoutubeVideo)
                 {
                     // Fails without contacting the device. The public LoadMedia then resets the
                     // device and tries once more.
@@ -315,9 +313,7 @@ namespace SollaVo.Player
                 asset.StreamedData = 0;
                 asset.StartLoadTime = DateTime.Now;
                 asset.IsPlaying = true;
-                var loadAsyncTask = ConnectedDevice.LoadMedia(playlistItem, startTime);
-
-                _loadedMedia = await loadAsyncTask;
+                _loadedMedia = await ConnectedDevice.LoadMedia(playlistItem, startTime);
                 if (_loadedMedia != null)
                 {
                     // A successful load resets the replay counter that CheckPlaylist uses.
@@ -405,9 +401,7 @@ namespace SollaVo.Player
                 asset.StreamedData = 0;
                 asset.StartLoadTime = DateTime.Now;
                 asset.IsPlaying = true;
-                var loadAsyncTask = ConnectedDevice.QueueLoadMedia(RepeatMode.RepeatAll, playlist);
-
-                _loadedMedia = await loadAsyncTask;
+                _loadedMedia = await ConnectedDevice.QueueLoadMedia(RepeatMode.RepeatAll, playlist);
                 if (_loadedMedia != null)
                 {
 
@@ -679,7 +673,7 @@ namespace SollaVo.Player
                         var media = await LoadMedia(playlistItem, (float)currentTime);
 
                         log.Debug(media != null ?
-                            $"Replaying {playlistItem.FilePath} {currentTime} to {media.ToString()} ..." :
+                            $"Replaying {playlistItem.FilePath} {currentTime} to {media} ..." :
                             $"Replaying Failure posiiton {currentTime} to {playlistItem.FilePath}");
 
                         continue;
