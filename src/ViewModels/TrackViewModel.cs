@@ -653,13 +653,11 @@ namespace SollaVo.ViewModels
                         Directory.Delete(_folderSymbolicPath);
                     }
 
-                    var asset = _asset;
-
-                    if(asset != null)
+                    if(_asset != null)
                     {
-                        asset.OnInitialized -= OnAssetInitialized;
-                        asset.OnDeleted -= OnVideoDeleted;
-                        asset.OnRenamed -= OnVideoRenamed;
+                        _asset.OnInitialized -= OnAssetInitialized;
+                        _asset.OnDeleted -= OnVideoDeleted;
+                        _asset.OnRenamed -= OnVideoRenamed;
                     }
                 }
                 catch (Exception ex)
