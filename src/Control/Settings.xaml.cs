@@ -44,10 +44,8 @@ namespace SollaVo.Control
 
         private void OnResetToDefaultButtonClick(object sender, RoutedEventArgs e)
         {
-            var settingsViewModel = SettingsViewModel;
-            settingsViewModel.TranscodingQuality = ViewModels.TranscodingQuality.good;
+            SettingsViewModel.TranscodingQuality = ViewModels.TranscodingQuality.good;
             // The first hardware value is not used by the reset.
-            uint _;
             Utilities.WindowsUtilities.GetPCHardware(out _, out var cores, out var cpuSpeed);
             var speed = ViewModels.TranscodingSpeed.ultrafast;
             // Both limits must hold, so 8 cores at 2900 or 2 cores at 3500 still reset to
@@ -57,8 +55,8 @@ namespace SollaVo.Control
                 speed = ViewModels.TranscodingSpeed.fast;
             }
 
-            settingsViewModel.TranscodingSpeed = speed;
-            settingsViewModel.ForceConversion = false;
+            SettingsViewModel.TranscodingSpeed = speed;
+            SettingsViewModel.ForceConversion = false;
         }
     }
 }
