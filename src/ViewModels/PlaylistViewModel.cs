@@ -178,7 +178,7 @@ namespace SollaVo.ViewModels
             // The bound collection must be changed on the UI thread. The set is checked again
             // there because Created and Changed for one file can both pass the first check before
             // either add runs.
-            System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 if (!_uniquePaths.Contains(newFile))
                 {
@@ -199,7 +199,7 @@ namespace SollaVo.ViewModels
             IsSearchingForFolderFiles = true;
             Tracks.Clear();
 
-            var task = System.Threading.Tasks.Task.Factory.StartNew(() =>
+            var task = Task.Factory.StartNew(() =>
             {
                 var tracks = new System.Collections.Generic.List<TrackViewModel>();
                 try
@@ -238,7 +238,7 @@ namespace SollaVo.ViewModels
                 }
                 Tracks.CollectionChanged += Tracks_CollectionChanged;
                 IsSearchingForFolderFiles = false;
-            }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         public bool IsFolder => !string.IsNullOrEmpty(FolderLocation);
